@@ -19,15 +19,15 @@ namespace XZip.Shell;
 /// </summary>
 internal sealed class MainWindow : Window
 {
-    private static readonly Brush WindowBrush = MakeBrush("#0A0B0E");
-    private static readonly Brush CanvasBrush = MakeBrush("#090A0D");
+    internal static readonly Brush WindowBrush = MakeBrush("#0A0B0E");
+    internal static readonly Brush CanvasBrush = MakeBrush("#090A0D");
     private static readonly Brush SurfaceBrush = MakeBrush("#141822");
     private static readonly Brush RaisedBrush = MakeBrush("#181C26");
-    private static readonly Brush ControlBrush = MakeBrush("#1E293B");
-    private static readonly Brush SubtleBorderBrush = MakeBrush("#26FFFFFF");
-    private static readonly Brush PrimaryBrush = MakeBrush("#F1F5F9");
-    private static readonly Brush SecondaryBrush = MakeBrush("#CBD5E1");
-    private static readonly Brush MutedBrush = MakeBrush("#94A3B8");
+    internal static readonly Brush ControlBrush = MakeBrush("#1E293B");
+    internal static readonly Brush SubtleBorderBrush = MakeBrush("#26FFFFFF");
+    internal static readonly Brush PrimaryBrush = MakeBrush("#F1F5F9");
+    internal static readonly Brush SecondaryBrush = MakeBrush("#CBD5E1");
+    internal static readonly Brush MutedBrush = MakeBrush("#94A3B8");
     private static readonly Style CommandButtonStyle = MakeButtonStyle();
     private readonly ListView _entries = new()
     {
@@ -204,7 +204,7 @@ internal sealed class MainWindow : Window
         return view;
     }
 
-    private static Button MakeButton(string text, RoutedEventHandler handler)
+    internal static Button MakeButton(string text, RoutedEventHandler handler)
     {
         var button = new Button
         {
@@ -352,7 +352,7 @@ internal sealed class MainWindow : Window
         }
     }
 
-    private static void ConfigureShell(object sender, RoutedEventArgs e)
+    internal static void ConfigureShell(object sender, RoutedEventArgs e)
     {
         // Both prompts run in turn, the shell menu prompt first.
         RegistrationPrompts.ShowShellMenuPrompt();

@@ -196,8 +196,11 @@ internal static class ShellArchiveCommands
         string destinationDirectory = Directory.Exists(selectedFullPath)
             ? Directory.GetParent(selectedFullPath)?.FullName ?? GetParent(selectedFullPath)
             : GetParent(selectedFullPath);
+        // A folder keeps its whole name, dots included, as CreateUniqueArchivePath does.
         string baseName = selectedPaths.Length == 1
-            ? Path.GetFileNameWithoutExtension(Path.TrimEndingDirectorySeparator(selectedFullPath))
+            ? Directory.Exists(selectedFullPath)
+                ? Path.GetFileName(Path.TrimEndingDirectorySeparator(selectedFullPath))
+                : Path.GetFileNameWithoutExtension(selectedFullPath)
             : "압축파일 " + DateTime.Now.ToString("yyyy-MM-dd HHmmss", CultureInfo.InvariantCulture);
         string archivePath = Path.Combine(destinationDirectory, baseName + ".zip");
         await ZipArchiveEngine.CreateAsync(archivePath, selectedPaths,

@@ -118,7 +118,9 @@ internal static class ShellInvocationBatcher
             writer.Write(paths.Length);
             for (int index = 0; index < paths.Length; index++)
             {
-                writer.Write(paths[index]);
+                // Relative paths are resolved here, against this process's own working directory,
+                // before the collector sees them.
+                writer.Write(Path.GetFullPath(paths[index]));
             }
 
             writer.Flush();
@@ -145,8 +147,8 @@ internal static class ShellInvocationBatcher
 
     private static void AddUnique(List<string> paths, string candidate)
     {
-        // Paths are made absolute in the receiving process, so relative paths from a forwarder
-        // resolve against the collector's working directory.
+        // Forwarders send absolute paths, so this only resolves the collector's own paths against
+        // its own working directory.
         string path = Path.GetFullPath(candidate);
         if (!paths.Contains(path, StringComparer.OrdinalIgnoreCase))
         {
