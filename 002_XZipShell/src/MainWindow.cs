@@ -276,6 +276,21 @@ internal sealed class MainWindow : Window
         return style;
     }
 
+    /// <summary>
+    /// The smaller windows share this title, icon and dark look, and fit their height to their
+    /// content.
+    /// </summary>
+    internal static void StyleDialog(Window window, double width)
+    {
+        window.Title = "XZip";
+        window.Icon = AppIcon.Image;
+        window.Width = width;
+        window.SizeToContent = SizeToContent.Height;
+        window.ResizeMode = ResizeMode.NoResize;
+        window.Background = WindowBrush;
+        window.Foreground = PrimaryBrush;
+    }
+
     private static SolidColorBrush MakeBrush(string color)
     {
         var brush = new SolidColorBrush((Color)ColorConverter.ConvertFromString(color));
