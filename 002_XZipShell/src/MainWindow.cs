@@ -19,7 +19,7 @@ namespace XZip.Shell;
 /// </summary>
 internal sealed class MainWindow : Window
 {
-    internal static readonly Brush WindowBrush = MakeBrush("#0A0B0E");
+    private static readonly Brush WindowBrush = MakeBrush("#0A0B0E");
     internal static readonly Brush CanvasBrush = MakeBrush("#090A0D");
     private static readonly Brush SurfaceBrush = MakeBrush("#141822");
     private static readonly Brush RaisedBrush = MakeBrush("#181C26");
