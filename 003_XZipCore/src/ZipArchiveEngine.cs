@@ -28,8 +28,7 @@ public static class ZipArchiveEngine
         string root = Path.GetFullPath(destinationPath);
         // Every limit, path and existing file is checked before anything is written, so a refused
         // archive leaves the destination untouched.
-        List<PlannedEntry> plan = PlanExtraction(archivePath, root, options);
-        long totalBytes = plan.Sum(static entry => entry.Length);
+        List<PlannedEntry> plan = PlanExtraction(archivePath, root, options, out long totalBytes);
         Directory.CreateDirectory(root);
 
         var gate = new object();
@@ -112,6 +111,10 @@ public static class ZipArchiveEngine
         var gate = new object();
         int completedArchives = 0;
         long completedBytes = 0;
+        // Called under gate, so each report sees both counts from the same moment.
+        void Report(string archivePath) => progress?.Report(new ArchiveBatchProgress(
+            completedArchives, requests.Count, archivePath, completedBytes, totalBytes));
+
         // Parallel.ForEachAsync stops starting new archives after the first failure and rethrows
         // it; archives cancelled on the way are deleted by WriteArchiveAsync.
         await Parallel.ForEachAsync(
@@ -124,20 +127,19 @@ public static class ZipArchiveEngine
                     lock (gate)
                     {
                         completedBytes += fileBytes;
-                        progress?.Report(new ArchiveBatchProgress(
-                            completedArchives, requests.Count, request.ArchivePath, completedBytes, totalBytes));
+                        Report(request.ArchivePath);
                     }
                 }, token).ConfigureAwait(false);
                 lock (gate)
                 {
                     completedArchives++;
-                    progress?.Report(new ArchiveBatchProgress(
-                        completedArchives, requests.Count, request.ArchivePath, completedBytes, totalBytes));
+                    Report(request.ArchivePath);
                 }
             }).ConfigureAwait(false);
     }
 
-    private static List<PlannedEntry> PlanExtraction(string archivePath, string root, ExtractionOptions options)
+    private static List<PlannedEntry> PlanExtraction(
+        string archivePath, string root, ExtractionOptions options, out long totalBytes)
     {
         string rootPrefix = Path.EndsInDirectorySeparator(root) ? root : root + Path.DirectorySeparatorChar;
         using ZipArchive archive = ZipFile.OpenRead(archivePath);
@@ -147,7 +149,7 @@ public static class ZipArchiveEngine
         }
 
         var plan = new List<PlannedEntry>(archive.Entries.Count);
-        long totalBytes = 0;
+        totalBytes = 0;
         for (int index = 0; index < archive.Entries.Count; index++)
         {
             ZipArchiveEntry entry = archive.Entries[index];
