@@ -202,7 +202,9 @@ internal static class ShellArchiveCommands
                 ? Path.GetFileName(Path.TrimEndingDirectorySeparator(selectedFullPath))
                 : Path.GetFileNameWithoutExtension(selectedFullPath)
             : "압축파일 " + DateTime.Now.ToString("yyyy-MM-dd HHmmss", CultureInfo.InvariantCulture);
-        string archivePath = Path.Combine(destinationDirectory, baseName + ".zip");
+        // An existing file of that name, the selected archive itself included, gets a numbered
+        // name as in CompressEachAsync instead of a failed or overwritten archive.
+        string archivePath = CreateUniqueArchivePath(Path.Combine(destinationDirectory, baseName + ".zip"));
         await ZipArchiveEngine.CreateAsync(archivePath, selectedPaths,
             new ArchiveCreationOptions { CompressionLevel = System.IO.Compression.CompressionLevel.Fastest },
             cancellationToken).ConfigureAwait(false);

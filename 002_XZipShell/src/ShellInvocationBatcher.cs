@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO.Pipes;
 using System.Runtime.CompilerServices;
 using System.Runtime.Versioning;
@@ -29,6 +30,9 @@ internal static class ShellInvocationBatcher
         // The mutex and pipe names use the normalized command, so "extract-here" and
         // "EXTRACT_HERE" share one batch.
         string command = args[0].ToUpperInvariant().Replace('-', '_');
+        // Pipe names are machine-wide, unlike the Local\ mutex, so the session id keeps each
+        // logged-on session's batch to its own collector.
+        string pipeName = PipePrefix + Process.GetCurrentProcess().SessionId + "." + command;
         using var mutex = new Mutex(false, MutexPrefix + command);
         bool acquired;
         try
@@ -46,7 +50,7 @@ internal static class ShellInvocationBatcher
         {
             // If no collector answers in time, this process handles its own paths alone rather
             // than dropping them.
-            return TryForward(PipePrefix + command, args[1..]) ? null : args;
+            return TryForward(pipeName, args[1..]) ? null : args;
         }
 
         try
@@ -55,7 +59,7 @@ internal static class ShellInvocationBatcher
             AddUnique(paths, args[1..]);
             // Collection runs while the mutex is held, so later invocations forward to this pipe
             // instead of starting their own batch.
-            Collect(PipePrefix + command, paths);
+            Collect(pipeName, paths);
             var combined = new string[paths.Count + 1];
             combined[0] = args[0];
             paths.CopyTo(combined, 1);

@@ -42,6 +42,8 @@ public sealed class ShellArchiveCommandsTests : TempFolder
         WriteFile("photos.2024/p.txt", "p");
         await ShellArchiveCommands.CompressAsync([At("photos.2024")]);
         Assert.Equal("photos.2024/p.txt", ZipArchiveEngine.List(At("photos.2024.zip")).Single().Name);
+        await ShellArchiveCommands.CompressAsync([At("photos.2024.zip")]);
+        Assert.Equal("photos.2024.zip", ZipArchiveEngine.List(At("photos.2024 (2).zip")).Single().Name);
 
         await ShellArchiveCommands.CompressAsync([WriteFile("files/x.txt", "x"), WriteFile("files/y.txt", "y")]);
         string archive = Assert.Single(Directory.GetFiles(At("files"), "압축파일 *.zip"));
