@@ -177,7 +177,7 @@ internal sealed class MainWindow : Window
         // of the row, trimmed with an ellipsis when it is too long.
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
 
-        var commands = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
+        var commands = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
         commands.Children.Add(MakeButton("파일 열기", OpenArchive));
         commands.Children.Add(MakeButton("압축 풀기", ExtractArchive));
         commands.Children.Add(MakeButton("파일 압축", CompressFiles));
@@ -233,8 +233,6 @@ internal sealed class MainWindow : Window
         var content = new FrameworkElementFactory(typeof(ContentPresenter));
         content.SetValue(FrameworkElement.HorizontalAlignmentProperty, HorizontalAlignment.Center);
         content.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
-        content.SetValue(HorizontalAlignmentProperty, HorizontalAlignment.Center);
-        content.SetValue(VerticalAlignmentProperty, VerticalAlignment.Center);
         content.SetBinding(ContentPresenter.ContentProperty, new Binding(nameof(Button.Content)) { RelativeSource = RelativeSource.TemplatedParent });
         border.AppendChild(content);
         var style = new Style(typeof(Button));
@@ -245,7 +243,7 @@ internal sealed class MainWindow : Window
         // Style triggers rank below local values. A button that sets Background directly, as the
         // home tiles do, keeps that background on hover and press.
         style.Triggers.Add(new Trigger { Property = UIElement.IsMouseOverProperty, Value = true, Setters = { new Setter(Control.BackgroundProperty, MakeBrush("#28364C")), new Setter(Control.ForegroundProperty, PrimaryBrush) } });
-        style.Triggers.Add(new Trigger { Property = System.Windows.Controls.Primitives.ButtonBase.IsPressedProperty, Value = true, Setters = { new Setter(Control.BackgroundProperty, MakeBrush("#33445E")) } });
+        style.Triggers.Add(new Trigger { Property = ButtonBase.IsPressedProperty, Value = true, Setters = { new Setter(Control.BackgroundProperty, MakeBrush("#33445E")) } });
         // The style is static and shared by every button, so it is sealed once and never changed
         // afterwards.
         style.Seal();
