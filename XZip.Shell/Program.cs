@@ -1,4 +1,6 @@
 using System.Runtime.Versioning;
+using System.Windows;
+using System.Windows.Threading;
 using XZip.Shell.Diagnostics;
 
 namespace XZip.Shell;
@@ -59,16 +61,16 @@ internal static class Program
             // Diagnostics are only created for the windowed paths, and the finally block disposes
             // them even when Run throws.
             diagnostics = new XZipDiagnostics();
-            global::System.Windows.Application application = new()
+            Application application = new()
             {
-                ShutdownMode = global::System.Windows.ShutdownMode.OnLastWindowClose
+                ShutdownMode = ShutdownMode.OnLastWindowClose
             };
             application.DispatcherUnhandledException += OnDispatcherUnhandledException;
             AppDomain.CurrentDomain.UnhandledException += OnUnhandledException;
             // No arguments opens an empty browser, and a single existing .zip file opens in the
             // browser; anything else, including a command with paths, goes to the operation
             // window.
-            global::System.Windows.Window shell = args.Length switch
+            Window shell = args.Length switch
             {
                 0 => new MainWindow(diagnostics, null),
                 1 when File.Exists(args[0]) && Path.GetExtension(args[0]).Equals(".zip", StringComparison.OrdinalIgnoreCase) => new MainWindow(diagnostics, args[0]),
@@ -93,7 +95,7 @@ internal static class Program
     /// These handlers only log; they do not mark the exception handled, so default crash behaviour
     /// is unchanged.
     /// </summary>
-    private static void OnDispatcherUnhandledException(object sender, global::System.Windows.Threading.DispatcherUnhandledExceptionEventArgs e)
+    private static void OnDispatcherUnhandledException(object sender, DispatcherUnhandledExceptionEventArgs e)
         => XZipDiagnostics.WriteCritical("WPF.Dispatcher", e.Exception);
 
     private static void OnUnhandledException(object sender, UnhandledExceptionEventArgs e)
